@@ -4,6 +4,7 @@ using System.Xml;
 using System.IO;
 using System.Text;
 using System.Net.Security;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
@@ -368,7 +369,17 @@ namespace plugins
         {
             Log.WriteLine("plugin_siappa BeltaroCancelarNfse "+VERSAO);
 
-            nfse_cancelar.sdt_ws_002_in_canc_nfse_x_pnfse ntCancelaNota = ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio, envio);
+            nfse_cancelar.sdt_ws_002_in_canc_nfse_x_pnfse ntCancelaNota;
+            try
+            {
+                ntCancelaNota = ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio, envio);
+            }
+            catch (IOException e)
+            {
+                // Without a readable lotes file there is nothing to cancel with: no web call.
+                resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + SecurityElement.Escape(e.Message) + "</Mensagem><Correcao>Cancelar somente NFS-e emitida por este integrador.</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                return;
+            }
 
             System.IO.Stream reqs = new MemoryStream(512000);
             XmlSerializer xsE = new XmlSerializer(typeof(nfse_cancelar.sdt_ws_002_in_canc_nfse_x_pnfse));
@@ -653,16 +664,17 @@ namespace plugins
             codAtividade = freader.ReadLine();
             intCodValida = freader.ReadLine();
             mes_p_a = freader.ReadLine();
-            ano_p_a = freader.ReadLine();
+            ano_p_a = freader.ReadLine().Trim();
 
             freader.Close();
 
 
 
             }
-            catch
+            catch (Exception e)
             {
                 Log.WriteLine("Erro na leitura do arquivo: " + nome_arquivo);
+                throw new IOException("Erro na leitura do arquivo lotes\\" + nome_arquivo + ": " + e.Message, e);
             }
             nfse_cancelar.sdt_ws_002_in_canc_nfse_x_pnfse dest = new nfse_cancelar.sdt_ws_002_in_canc_nfse_x_pnfse();
 
@@ -679,8 +691,8 @@ namespace plugins
             dest.ws_002_in_pnfse_det_cod_val = validacao;
             dest.ws_002_in_pnfse_det_seq = detalhe_seq;
             dest.ws_002_in_prest_cnpj = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-            // After a failed read these are still empty and Convert throws here, outside the try,
-            // so the cancellation stops before any web call.
+            // A missing or short file has already stopped the cancellation above, before any web
+            // call.
             dest.ws_002_in_nfse_codigo_especie = Convert.ToInt16(codEspecie);
             dest.ws_002_in_nfse_cod_atividade = Convert.ToInt16(codAtividade);
             // Overwrites the validation code set above with the one the service returned at
