@@ -856,9 +856,8 @@ namespace plugins
                             }
                             subnode = subnode.NextSibling;
                         }
+                        throw new XmlException("RPS [ " + numeroRps + " ] sem Pre_NFS_E_Det_Cod_Validacao");
                     }
-                    // When the number matched but no validation code followed, subnode is null at
-                    // this point and this line throws, sending control to the catch.
                     RPS_final = subnode.InnerText.Trim();
                 }
 
@@ -871,14 +870,19 @@ namespace plugins
                     + " ), para que seja possível selecionar o código de validação correto do respectivo RPS</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 return false;
             }
-            catch
+            catch (FileNotFoundException)
             {
-                // Any failure in the block lands here, not only a missing file: a malformed XML
-                // document or a Reg_Detalhe without children also produces the "file not found"
-                // message.
                 Log.WriteLine("Não achei arquivo: " + arquivo + "!");
                 msgRetorno = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>O arquivo [ " + arquivo
                     + " ],  não foi encotrando na pasta 'bin' do integrador!</Mensagem><Correcao>Baixar o arquivo correspondente na prefeitura e colocar o arquivo na pasta bin do integrador</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                return false;
+            }
+            catch (Exception e)
+            {
+                // A malformed file or a Reg_Detalhe without the code: the real error is answered.
+                Log.WriteLine("Erro na leitura do arquivo: " + arquivo + "! " + e.Message);
+                msgRetorno = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro na leitura do arquivo [ " + arquivo
+                    + " ]: " + SecurityElement.Escape(e.Message) + "</Mensagem><Correcao>Baixar o arquivo correspondente na prefeitura e colocar o arquivo na pasta bin do integrador</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 return false;
             }
         }
