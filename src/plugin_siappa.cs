@@ -130,7 +130,7 @@ namespace plugins
                 // success branch (a null status throws here).
                 if (ntGerada.ws_001_out_status_retorno.Equals("N"))
                     resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>" + ntGerada.ws_001_out_codigo_retorno + "</Codigo><Mensagem>"
-                    + ntGerada.ws_001_out_msg_retorno + "</Mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                    + SecurityElement.Escape(ntGerada.ws_001_out_msg_retorno) + "</Mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 else
                 {
                     // Protocol has the form "<bloco_seq>.<det_seq>.<cod_val>", e.g. "3.15.ABC";
@@ -221,7 +221,7 @@ namespace plugins
                 else
                 {
                     msgCorrecao = "";
-                    msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + ntConsultada.ws_003_out_msg_retorno + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
+                    msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + SecurityElement.Escape(ntConsultada.ws_003_out_msg_retorno) + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
                     resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + msgRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                 }
             }
@@ -293,7 +293,7 @@ namespace plugins
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaCompNfse(ntConsultada, ntConsultaNota) + "</ConsultarNfseRpsResposta>";
                 else
                 {
-                    msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + ntConsultada.ws_003_out_msg_retorno + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
+                    msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + SecurityElement.Escape(ntConsultada.ws_003_out_msg_retorno) + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
                     resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + msgRetorno + "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
                 }
             }
@@ -353,7 +353,7 @@ namespace plugins
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaCompNfse(ntConsultada, ntConsultaNota) + "</ConsultarNfseFaixaResposta>";
                 else
                 {
-                    msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + ntConsultada.ws_003_out_msg_retorno + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
+                    msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + SecurityElement.Escape(ntConsultada.ws_003_out_msg_retorno) + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
                     resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + msgRetorno + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
                 }
             }
@@ -427,7 +427,7 @@ namespace plugins
                 else
                 {
                     string msgRetorno;
-                    msgRetorno = "<MensagemRetorno><Codigo>" + ntCancelada.ws_002_out_codigo_retorno.ToString() + "</Codigo><Mensagem>" + ntCancelada.ws_002_out_msg_retorno + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
+                    msgRetorno = "<MensagemRetorno><Codigo>" + ntCancelada.ws_002_out_codigo_retorno.ToString() + "</Codigo><Mensagem>" + SecurityElement.Escape(ntCancelada.ws_002_out_msg_retorno) + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
                     resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + msgRetorno + "</ListaMensagemRetorno></CancelarNfseResposta>";
                 }
             }
