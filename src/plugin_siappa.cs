@@ -577,7 +577,7 @@ namespace plugins
         public nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse ConverteConsultarNfseRpsEnvio(ConsultarNfseRpsEnvio orig,BeltaroConsultarNfseRpsEnvio envio)
         {
             //Monta o nome do arquivo
-            string arquivo = orig.Prestador.CpfCnpj.Item + "." + orig.IdentificacaoRps.Serie.Trim() + "." + orig.IdentificacaoRps.Numero.Trim();
+            string arquivo = orig.Prestador.CpfCnpj.Item + "." + Convert.ToInt32(orig.IdentificacaoRps.Serie.Trim()) + "." + Convert.ToInt32(orig.IdentificacaoRps.Numero.Trim());
             // A missing file gives an empty validation code, not an error.
             string cod_validacao = BuscaDado(arquivo);
 
