@@ -82,9 +82,9 @@ namespace plugins
                 // The request is serialized only to log it; the proxy call below serializes
                 // ntEnviaNota itself, so the string edits below reach only the log.
                 xsE.Serialize(reqs, ntEnviaNota);
-                reqs.Seek(0x0L, SeekOrigin.Begin);
+                reqs.Seek(0, SeekOrigin.Begin);
                 byte[] alreqs = new byte[reqs.Length];
-                reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+                reqs.Read(alreqs, 0, checked((int)reqs.Length));
                 string sReqs = Encoding.UTF8.GetString(alreqs);
 
                 // Drops the xsi/xsd namespace declarations that XmlSerializer adds by default.
@@ -118,9 +118,9 @@ namespace plugins
                 reqs = new MemoryStream(512000);
                 xsE = new XmlSerializer(typeof(nfse_envio.sdt_ws_001_out_gera_nfse_x_pnfse));
                 xsE.Serialize(reqs, ntGerada);
-                reqs.Seek(0x0L, SeekOrigin.Begin);
+                reqs.Seek(0, SeekOrigin.Begin);
                 alreqs = new byte[reqs.Length];
-                reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+                reqs.Read(alreqs, 0, checked((int)reqs.Length));
                 string sGerada = Encoding.UTF8.GetString(alreqs);
 
                 Log.WriteLine("RESPOSTA\r\n" + sGerada);
@@ -173,9 +173,9 @@ namespace plugins
             System.IO.Stream reqs = new MemoryStream(512000);
             XmlSerializer xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse));
             xsE.Serialize(reqs, ntEnviaNota);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             byte[] alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sReqs = Encoding.UTF8.GetString(alreqs);
 
 
@@ -202,9 +202,9 @@ namespace plugins
             reqs = new MemoryStream(512000);
             xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_out_cons_nfse_x_pnfse));
             xsE.Serialize(reqs, ntConsultada);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sConsultada = Encoding.UTF8.GetString(alreqs);
 
 
@@ -250,9 +250,9 @@ namespace plugins
             System.IO.Stream reqs = new MemoryStream(512000);
             XmlSerializer xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse));
             xsE.Serialize(reqs, ntConsultaNota);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             byte[] alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sReqs = Encoding.UTF8.GetString(alreqs);
 
 
@@ -279,9 +279,9 @@ namespace plugins
             reqs = new MemoryStream(512000);
             xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_out_cons_nfse_x_pnfse));
             xsE.Serialize(reqs, ntConsultada);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sConsultada = Encoding.UTF8.GetString(alreqs);
 
             Log.WriteLine("RESPOSTA\r\n" + sConsultada);
@@ -313,9 +313,9 @@ namespace plugins
             System.IO.Stream reqs = new MemoryStream(512000);
             XmlSerializer xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse));
             xsE.Serialize(reqs, ntConsultaNota);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             byte[] alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sReqs = Encoding.UTF8.GetString(alreqs);
 
             Log.WriteLine("ENVIO convertido\r\n" + sReqs);
@@ -338,9 +338,9 @@ namespace plugins
             reqs = new MemoryStream(512000);
             xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_out_cons_nfse_x_pnfse));
             xsE.Serialize(reqs, ntConsultada);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sConsultada = Encoding.UTF8.GetString(alreqs);
 
             Log.WriteLine("RESPOSTA\r\n" + sConsultada);
@@ -384,9 +384,9 @@ namespace plugins
             System.IO.Stream reqs = new MemoryStream(512000);
             XmlSerializer xsE = new XmlSerializer(typeof(nfse_cancelar.sdt_ws_002_in_canc_nfse_x_pnfse));
             xsE.Serialize(reqs, ntCancelaNota);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             byte[] alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sReqs = Encoding.UTF8.GetString(alreqs);
 
             Log.WriteLine("ENVIO convertido\r\n" + sReqs);
@@ -412,9 +412,9 @@ namespace plugins
             reqs = new MemoryStream(512000);
             xsE = new XmlSerializer(typeof(nfse_cancelar.sdt_ws_002_out_canc_nfse_x_pnfse));
             xsE.Serialize(reqs, ntCancelada);
-            reqs.Seek(0x0L, SeekOrigin.Begin);
+            reqs.Seek(0, SeekOrigin.Begin);
             alreqs = new byte[reqs.Length];
-            reqs.Read(alreqs, 0x0, checked((int)reqs.Length));
+            reqs.Read(alreqs, 0, checked((int)reqs.Length));
             string sCancelada = Encoding.UTF8.GetString(alreqs);
 
 
