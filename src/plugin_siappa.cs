@@ -932,9 +932,9 @@ namespace plugins
             string retorno = "";
             try
             {
-                System.IO.StreamReader fwriter = new System.IO.StreamReader("lotes\\" + chave);
-                retorno = fwriter.ReadLine();
-                fwriter.Close();
+                System.IO.StreamReader freader = new System.IO.StreamReader("lotes\\" + chave);
+                retorno = freader.ReadLine();
+                freader.Close();
                 return retorno;
             }
             catch
