@@ -168,11 +168,11 @@ namespace plugins
             Log.WriteLine("plugin_siappa BeltaroConsultarLoteRps "+VERSAO);
 
             string msgRetorno = "";
-            nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse ntEnviaNota = ConverteConsultarLoteRpsEnvio(envio.ConsultarLoteRpsEnvio, envio);
+            nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse ntConsultaNota = ConverteConsultarLoteRpsEnvio(envio.ConsultarLoteRpsEnvio, envio);
 
             System.IO.Stream reqs = new MemoryStream(512000);
             XmlSerializer xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse));
-            xsE.Serialize(reqs, ntEnviaNota);
+            xsE.Serialize(reqs, ntConsultaNota);
             reqs.Seek(0, SeekOrigin.Begin);
             byte[] alreqs = new byte[reqs.Length];
             reqs.Read(alreqs, 0, checked((int)reqs.Length));
@@ -197,7 +197,7 @@ namespace plugins
                 envWebService.ClientCertificates.Add(certificado);
             }
 
-            nfse_consulta.sdt_ws_003_out_cons_nfse_x_pnfse ntConsultada = envWebService.Execute(ntEnviaNota);
+            nfse_consulta.sdt_ws_003_out_cons_nfse_x_pnfse ntConsultada = envWebService.Execute(ntConsultaNota);
 
             reqs = new MemoryStream(512000);
             xsE = new XmlSerializer(typeof(nfse_consulta.sdt_ws_003_out_cons_nfse_x_pnfse));
@@ -216,7 +216,7 @@ namespace plugins
                 if (ntConsultada.ws_003_out_status_retorno.Equals("S"))
                 {
                     // Situacao 4 is returned on success and 3 on rejection; the catch reports 1.
-                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + MontaCompNfse(ntConsultada, ntEnviaNota) + "</ListaNfse></ConsultarLoteRpsResposta>";
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + MontaCompNfse(ntConsultada, ntConsultaNota) + "</ListaNfse></ConsultarLoteRpsResposta>";
                 }
                 else
                 {
