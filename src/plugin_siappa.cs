@@ -152,7 +152,6 @@ namespace plugins
                     // ConverteCancelarNfseEnvio read it back by the same key with line order
                     // fixed.
                     arquivo = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item + "." + ntGerada.ws_001_out_nfse_numero;
-                    dados_chave = protocolo;
                     GravaArquivoNota(ntEnviaNota,ntGerada, arquivo);
 
                 }
@@ -209,7 +208,6 @@ namespace plugins
 
 
             Log.WriteLine("RESPOSTA\r\n" + sConsultada);
-            string msgCorrecao = "";
             try
             {
                 // Only "S" counts as success here, unlike the send which tests for "N".
@@ -220,7 +218,6 @@ namespace plugins
                 }
                 else
                 {
-                    msgCorrecao = "";
                     msgRetorno = msgRetorno + "<MensagemRetorno><Codigo>" + ntConsultada.ws_003_out_codigo_retorno + "</Codigo><Mensagem>" + SecurityElement.Escape(ntConsultada.ws_003_out_msg_retorno) + "</Mensagem><Correcao></Correcao></MensagemRetorno>";
                     resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + msgRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                 }
@@ -471,7 +468,6 @@ namespace plugins
             // A fixed placeholder is sent as the short description.
             dest.ws_001_in_nfse_desc_resumida = ".";
             
-            tcInfRps infRps = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico servRec = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             tcDadosServico servico = servRec.Servico;
             tcDadosTomador tomador = servRec.Tomador;
