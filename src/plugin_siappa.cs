@@ -901,7 +901,7 @@ namespace plugins
 
         //Nesse método gravamos todas as informações da nota, pois para o cancelamento da nota, o siappa exige
         //mas informações do que disponiboliza para o envio
-        private void GravaArquivoNota(        nfse_envio.sdt_ws_001_in_gera_nfse_x_pnfse envioPlugin,        nfse_envio.sdt_ws_001_out_gera_nfse_x_pnfse respostaPlugin, string chave)
+        private void GravaArquivoNota(nfse_envio.sdt_ws_001_in_gera_nfse_x_pnfse envioPlugin, nfse_envio.sdt_ws_001_out_gera_nfse_x_pnfse respostaPlugin, string chave)
         {
             //Verifica se o diretorio lotes existe
             if (!System.IO.Directory.Exists("lotes"))
