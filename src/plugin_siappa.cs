@@ -572,18 +572,20 @@ namespace plugins
 
         public nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse ConverteConsultarNfseRpsEnvio(ConsultarNfseRpsEnvio orig,BeltaroConsultarNfseRpsEnvio envio)
         {
+            // Series is used directly as the block sequence, so it must be numeric.
+            int bloco_seq = Convert.ToInt32(orig.IdentificacaoRps.Serie.Trim());
+            int detalhe_seq = Convert.ToInt32(orig.IdentificacaoRps.Numero.ToString().Trim());
             //Monta o nome do arquivo
-            string arquivo = orig.Prestador.CpfCnpj.Item + "." + Convert.ToInt32(orig.IdentificacaoRps.Serie.Trim()) + "." + Convert.ToInt32(orig.IdentificacaoRps.Numero.Trim());
+            string arquivo = orig.Prestador.CpfCnpj.Item + "." + bloco_seq + "." + detalhe_seq;
             // A missing file gives an empty validation code, not an error.
             string cod_validacao = BuscaDado(arquivo);
 
             nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse dest = new nfse_consulta.sdt_ws_003_in_cons_nfse_x_pnfse();
 
             dest.ws_003_in_prest_cnpj = orig.Prestador.CpfCnpj.Item;
-            // Series is used directly as the block sequence, so it must be numeric.
-            dest.ws_003_in_pnfse_bloco_seq = Convert.ToInt32(orig.IdentificacaoRps.Serie.Trim());
+            dest.ws_003_in_pnfse_bloco_seq = bloco_seq;
             dest.ws_003_in_pnfse_det_cod_val = cod_validacao;
-            dest.ws_003_in_pnfse_det_seq = Convert.ToInt32(orig.IdentificacaoRps.Numero.ToString().Trim());
+            dest.ws_003_in_pnfse_det_seq = detalhe_seq;
       
             if (envio.Credenciais != null)
             {
